@@ -1,0 +1,5 @@
+using System.Text.Json;
+
+namespace WatchyMcRealmface;
+
+internal enum Mood { Ok, Warn, Bad, Dim }
