@@ -32,6 +32,7 @@ internal sealed class A2sSource : ISource
     public bool CanRestart => false;
     public Task<string> RequestRestart(int minutes) => Task.FromResult("a Steam query cannot restart a server");
     public Task<string> CancelRestart() => Task.FromResult("a Steam query cannot restart a server");
+    public Task<string> Drop(string file, string body) => Task.FromResult("a Steam query cannot drop a file");
 
     public void Start() => Task.Run(Loop);
     public void Stop() => _stop.Cancel();
@@ -67,7 +68,7 @@ internal sealed class A2sSource : ISource
         double? D(string m) => rules.TryGetValue(m, out var s)
             && double.TryParse(s, System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : null;
-        var restIn = D("")is double r && r >= 0 ? (int?)r : null;
+        var restIn = D("rb_rs") is double r && r >= 0 ? (int?)r : null;
         var gate = new Dictionary<string, object?>
         {
             ["name"] = _r.Name.Length > 0 ? _r.Name : name,

@@ -61,7 +61,7 @@ internal static class Ink
         => string.Join('\u200A', s.ToUpperInvariant().ToCharArray());
 
     // Verdicts arrive as server output — this is the boundary where they become words.
-    public static (Mood, string) Read(Server s)
+    public static (Mood Mood, string Word) Read(Server s)
     {
         // Verdicts are matched by prefix, so any detail after the keyword does not change the
         // wording.

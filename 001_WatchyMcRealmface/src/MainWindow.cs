@@ -759,7 +759,7 @@ public partial class MainWindow : Window
     /// The canned show: a running hall with players, one due and waiting to be empty, and one
     /// cycling through due, tearing down, starting and running again (see EmberfallDemo).
     /// </summary>
-    static string Demo()
+    internal static string Demo()
     {
         double now = DemoClock ?? DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         // % and / bind left to right, so this is (now % 600) / 600 in [0, 1). A remainder of 300

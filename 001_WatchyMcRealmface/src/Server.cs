@@ -22,9 +22,9 @@ internal record Server(
     /// Count without a null check.
     /// </summary>
     public string Source { get; init; } = "";
-    public string Plan { get; init; } = "";
+    public string Plan { get; set; } = "";
     public string Version { get; init; } = "";
-    public IReadOnlyList<string> Can { get; init; } = Array.Empty<string>();
-    public IReadOnlyList<Dial> Dials { get; init; } = Array.Empty<Dial>();
-    public Answer? Answer { get; init; }
+    public IReadOnlyList<string> Can { get; set; } = Array.Empty<string>();
+    public IReadOnlyList<Dial> Dials { get; set; } = Array.Empty<Dial>();
+    public Answer? Answer { get; set; }
 }
