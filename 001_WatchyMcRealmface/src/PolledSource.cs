@@ -39,11 +39,11 @@ internal abstract class PolledSource : ISource
             {
                 Word?.Invoke(Key, await Read(_stop.Token));
             }
-            catch (Exception e) when (!_stop.IsCancellationRequested)
+            catch (Exception e)
             {
-                Lost?.Invoke(Key, Short(e));
+                // A read cut short by Stop is not a lost source.
+                if (!_stop.IsCancellationRequested) Lost?.Invoke(Key, Short(e));
             }
-            catch (OperationCanceledException) { }
             try { await Task.Delay(_beat * 1000, _stop.Token); }
             catch (OperationCanceledException) { }
         }

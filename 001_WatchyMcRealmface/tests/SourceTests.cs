@@ -81,6 +81,9 @@ public class SourceTests
         using var server = Process.Start(new ProcessStartInfo("/usr/bin/python3",
             ["-m", "pyftpdlib", "-i", "127.0.0.1", "-p", port.ToString(), "-w", "-d", root, "-u", "keeper", "-P", "mead"])
             { RedirectStandardError = true, RedirectStandardOutput = true })!;
+        // Its log is read away, so a full pipe never stalls the server.
+        server.BeginErrorReadLine();
+        server.BeginOutputReadLine();
         try
         {
             for (int i = 0; i < 100; i++)
