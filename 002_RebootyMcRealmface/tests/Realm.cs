@@ -39,7 +39,7 @@ namespace RebootyMcRealmface.Tests
         internal string Cfg => Server.Plugin.Config.ConfigFilePath;
         internal Restarter Restarter => (Restarter)typeof(Plugin).GetField("_restarter", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Server.Plugin);
 
-        // An hour after the start, so MinUptimeMinutes is passed, unless said otherwise.
+        // The time this many hours after the plugin started, for the uptime rules.
         internal static DateTime Up(double hours) => Plugin.StartedUtc.AddHours(hours);
 
         internal void Players(params string[] lines)
