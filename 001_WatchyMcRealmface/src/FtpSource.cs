@@ -53,16 +53,24 @@ internal sealed class FtpSource : PolledSource
         }
         catch (Exception e)
         {
-            return Short(e);
+            // FluentFTP wraps the server's own reason; the innermost message is that reason.
+            return Short(e.GetBaseException());
         }
     }
 
     protected override async Task<string> Read(CancellationToken stop)
     {
-        await using var ftp = await Connect(stop);
-        var bytes = await ftp.DownloadBytes(_folder + "/status.json", stop)
-                    ?? throw new FileNotFoundException("no status.json in " + _folder);
-        return Encoding.UTF8.GetString(bytes);
+        try
+        {
+            await using var ftp = await Connect(stop);
+            var bytes = await ftp.DownloadBytes(_folder + "/status.json", stop)
+                        ?? throw new FileNotFoundException("no status.json in " + _folder);
+            return Encoding.UTF8.GetString(bytes);
+        }
+        catch (Exception e) when (e.InnerException is not null)
+        {
+            throw e.GetBaseException();
+        }
     }
 
     private async Task<AsyncFtpClient> Connect(CancellationToken stop)

@@ -240,6 +240,11 @@ public partial class MainWindow : Window
         _set.BeatSec = fresh.BeatSec;
         _set.Realms = fresh.Realms;
 
+        // The cards hold the sources they were built with: clear them, so the next beat builds
+        // them over the new sources, and a removed realm's cards go.
+        _cards.Clear();
+        Halls.Children.Clear();
+
         Word.Text = "Listening...";
         StartFeed();
     }

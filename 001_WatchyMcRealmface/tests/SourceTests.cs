@@ -103,6 +103,13 @@ public class SourceTests
             Assert.Equal("", await ftp.Drop("settings-request.txt", "id = x\nEmptyMinutes = 9\n"));
             Assert.Equal("id = x\nEmptyMinutes = 9\n", File.ReadAllText(Path.Combine(folder, "settings-request.txt")));
 
+            // A folder that is not there: the server's own reason, not FluentFTP's wrapper.
+            var gone = new FtpSource(new RealmSetting { Kind = "ftp", Address = $"127.0.0.1:{port}/gone", User = "keeper", Password = "mead" }, 15);
+            var (goneKind, _, goneWhy) = await First(gone);
+            Assert.Equal("lost", goneKind);
+            Assert.Contains("No such file", goneWhy);
+            Assert.Contains("No such file", await gone.RequestRestart(1));
+
             realm.Password = "ale";
             var (kind, _, why) = await First(new FtpSource(realm, 15));
             Assert.Equal("lost", kind);

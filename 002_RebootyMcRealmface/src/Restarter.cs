@@ -109,7 +109,7 @@ namespace RebootyMcRealmface
             if (!Settings.RestarterEnabled.Value)
             {
                 _dueSince = null;
-                Verdict = "restarter off: status only";
+                Verdict = "status only: restarter off";
                 return;
             }
 
@@ -316,7 +316,7 @@ namespace RebootyMcRealmface
                 // has finished arriving.
                 if (File.Exists(requestFile))
                 {
-                    TryTake(requestFile, out body);
+                    TryTake(requestFile, out _);
                 }
                 // 0 stops at once. Text that is not a number gives the first warning.
                 int minutes = Minutes(body);

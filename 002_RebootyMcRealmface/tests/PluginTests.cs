@@ -237,7 +237,7 @@ namespace RebootyMcRealmface.Tests
             using Realm realm = new Realm("Thorium Steam_1");
             DateTime t = DateTime.UtcNow;
             realm.Tick(t);
-            realm.Drop("restart-request.txt", "0");
+            realm.Drop("restart-request.txt", "7");
             realm.Drop("shutdown-request.txt", "0");
             realm.Tick(t.AddSeconds(1), t.AddSeconds(2));
             Assert.True(realm.Restarter.Shutdown);

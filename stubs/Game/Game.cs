@@ -152,8 +152,14 @@ namespace Steamworks
         // The rules as a server browser's rules query would read them.
         public static readonly Dictionary<string, string> Rules = new Dictionary<string, string>();
 
+        // A rule is printed when its value changes, as the messages to players are.
         public static void SetKeyValue(string pchKey, string pValue)
         {
+            string was;
+            if (!Rules.TryGetValue(pchKey, out was) || was != pValue)
+            {
+                Console.WriteLine("[Steam] " + pchKey + " = " + pValue);
+            }
             Rules[pchKey] = pValue;
         }
     }
