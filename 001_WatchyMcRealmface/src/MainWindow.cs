@@ -151,6 +151,10 @@ public partial class MainWindow : Window
     {
         // (Re)connecting starts the card row over: a source we hang up on must not haunt it.
         _realms.Clear();
+        // The cards hold the sources they were built with, so they go too; the next beat builds
+        // them over the new sources.
+        _cards.Clear();
+        Halls.Children.Clear();
 
         if (_demo)
         {
@@ -239,11 +243,6 @@ public partial class MainWindow : Window
         _set.Host = fresh.Host;
         _set.BeatSec = fresh.BeatSec;
         _set.Realms = fresh.Realms;
-
-        // The cards hold the sources they were built with: clear them, so the next beat builds
-        // them over the new sources, and a removed realm's cards go.
-        _cards.Clear();
-        Halls.Children.Clear();
 
         Word.Text = "Listening...";
         StartFeed();
