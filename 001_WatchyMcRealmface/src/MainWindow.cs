@@ -155,6 +155,12 @@ public partial class MainWindow : Window
         // them over the new sources.
         _cards.Clear();
         Halls.Children.Clear();
+        // A manage window holds its source too, so it closes; Manage opens it again over the new
+        // one. The loop runs over a copy because Closed removes the window from _controls.
+        foreach (ControlWindow win in _controls.ToList())
+        {
+            win.Close();
+        }
 
         if (_demo)
         {
@@ -560,7 +566,7 @@ public partial class MainWindow : Window
             item.Click += async (_, _) =>
             {
                 // No word from the server, no request.
-                Server? live = _shown.FirstOrDefault(s => s.Source == src.Key);
+                Server? live = _shown.FirstOrDefault(s => s.Source == src.Key && s.Name == name);
                 if (live?.State != "active")
                 {
                     Announce(new Herald.Note(name + ": request not sent",

@@ -201,9 +201,9 @@ namespace RebootyMcRealmface
                 {
                     Config.SaveOnConfigSet = saving;
                 }
-                // The stamp is read again rather than reusing now, in case the file changed during
-                // the reload.
-                _configStamp = ConfigStamp();
+                // The stamp from before the reload is kept, so a file changed during the reload
+                // differs from it and is reloaded on the next poll.
+                _configStamp = now;
                 Log.LogInfo("config file changed on disk: settings reloaded.");
             }
             catch (Exception e)
