@@ -91,15 +91,15 @@ namespace RebootyMcRealmface
                     if (key == "test-discord") { test = value == "true"; continue; }
 
                     // Keys must match exactly, case included.
-                    Dial door = Dials.FirstOrDefault(x => x.Key == key);
-                    if (door == null) { answer.Refused.Add(Safe(key) + ": not a setting that can be changed from outside"); continue; }
+                    Dial dial = Dials.FirstOrDefault(x => x.Key == key);
+                    if (dial == null) { answer.Refused.Add(Safe(key) + ": not a setting that can be changed from outside"); continue; }
                     // A key given twice refuses the whole request rather than picking one of its
                     // values.
-                    if (pending.Any(t => t.Key == door)) { answer.Refused.Add(key + ": given twice"); continue; }
+                    if (pending.Any(t => t.Key == dial)) { answer.Refused.Add(key + ": given twice"); continue; }
 
-                    string reason = Read(door, value, out object wanted);
+                    string reason = Read(dial, value, out object wanted);
                     if (reason != null) { answer.Refused.Add(key + ": " + reason); continue; }
-                    pending.Add(new KeyValuePair<Dial, object>(door, wanted));
+                    pending.Add(new KeyValuePair<Dial, object>(dial, wanted));
                 }
             }
 

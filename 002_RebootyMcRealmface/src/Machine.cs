@@ -76,8 +76,8 @@ namespace RebootyMcRealmface
                 {
                     // Bytes to gigabytes: 3221225472 bytes is 3.0.
                     return new ValueTuple<double, double>(
-                        (double)counters.WorkingSetSize.ToUInt64() / (1024.0 * 1024.0 * 1024.0),
-                        (double)counters.PeakWorkingSetSize.ToUInt64() / (1024.0 * 1024.0 * 1024.0));
+                        counters.WorkingSetSize.ToUInt64() / (1024.0 * 1024.0 * 1024.0),
+                        counters.PeakWorkingSetSize.ToUInt64() / (1024.0 * 1024.0 * 1024.0));
                 }
             }
             catch (Exception)

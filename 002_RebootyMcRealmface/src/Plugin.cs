@@ -152,7 +152,7 @@ namespace RebootyMcRealmface
         // A change to settings made by the server comes through here, so
         // the file on disk never trails what the server is using. It first
         // picks up an edit made by hand, then changes, and writes back once.
-        internal void ChangeSettings(System.Action change)
+        internal void ChangeSettings(Action change)
         {
             ReloadIfChanged();
             // This is turned off so each setting changed inside change() does not write the file

@@ -298,7 +298,7 @@ namespace RebootyMcRealmface
 
             // Requested settings are applied here, on the game's own thread,
             // then written back to the config file.
-            string settingsFile = Path.Combine(Plugin.Folder, "settings-request.txt");
+            string settingsFile = Path.Combine(Plugin.Folder, Adjust.RequestFile);
             string stopFile = Path.Combine(Plugin.Folder, ShutdownFile);
             // A control file is not acted on while it is still arriving.
             if (Settings.SettingsRequestEnabled.Value && Arrived(settingsFile) && TryTake(settingsFile, out body))

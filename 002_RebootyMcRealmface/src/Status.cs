@@ -68,7 +68,7 @@ namespace RebootyMcRealmface
             // UTC.
             b.Append("{\"schema\":1,\"at\":").Append(Q(s.AtUtc.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)));
             b.Append(",\"beatSec\":").Append(Settings.StatusIntervalSeconds.Value);
-            b.Append(",\"source\":").Append(Q("RebootyMcRealmface")).Append(",\"version\":").Append(Q("0.2.1"));
+            b.Append(",\"source\":").Append(Q(Plugin.ModName)).Append(",\"version\":").Append(Q(Plugin.ModVersion));
             b.Append(",\"watcherAgeSec\":0,\"limits\":{");
             List<string> limits = new List<string>();
             // Limits appear only while the restarter is on, and a limit of 0 (off) is left out. A

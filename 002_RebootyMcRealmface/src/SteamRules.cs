@@ -43,7 +43,7 @@ namespace RebootyMcRealmface
                 // Set to 1 only for a shutdown that is counted down or under way, so a planned
                 // restart never shows as one.
                 Put("rb_sd", s.Shutdown && (s.Going || s.RestartInMin.HasValue) ? "1" : "0");
-                Put("rb_v", "0.2.1");
+                Put("rb_v", Plugin.ModVersion);
             }
             catch (Exception e)
             {
