@@ -69,20 +69,20 @@ internal sealed class A2sSource : ISource
             && double.TryParse(s, System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : null;
         var restIn = D("rb_rs") is double r && r >= 0 ? (int?)r : null;
-        var gate = new Dictionary<string, object?>
+        var server = new Dictionary<string, object?>
         {
             ["name"] = _r.Name.Length > 0 ? _r.Name : name,
             ["state"] = rules.ContainsKey("rb_rs") && rules["rb_rs"] == "0" ? "deactivating" : "active",
             ["verdict"] = restIn is { } m ? $"planned restart in {m} min" : "",
             ["players"] = players,
         };
-        if (D("rb_up") is double u) gate["upH"] = u;
-        if (D("rb_mem") is double g) gate["memGB"] = g;
-        if (restIn is { } mm) gate["restartInMin"] = mm;
+        if (D("rb_up") is double u) server["upH"] = u;
+        if (D("rb_mem") is double g) server["memGB"] = g;
+        if (restIn is { } mm) server["restartInMin"] = mm;
         return JsonSerializer.Serialize(new
         {
             at = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"),
-            servers = new[] { gate },
+            servers = new[] { server },
         });
     }
 

@@ -64,21 +64,21 @@ sealed class ControlWindow : Window
 
     readonly ISource _src;
     Server _s;
-    readonly System.Action<Herald.Note> _announce;
+    readonly Action<Herald.Note> _announce;
     bool _live = true;
     string _waitId = "";
-    System.DateTime _waitUntil;
+    DateTime _waitUntil;
 
     readonly TextBlock _state;
     readonly TextBlock _said;
     readonly StackPanel _form = new();
     readonly List<Field> _fields = [];
     readonly Button _save, _test, _reboot, _shutdown, _callOff;
-    readonly DispatcherTimer _tick = new() { Interval = System.TimeSpan.FromSeconds(2) };
+    readonly DispatcherTimer _tick = new() { Interval = TimeSpan.FromSeconds(2) };
 
     public string SourceKey => _src.Key;
 
-    public ControlWindow(ISource src, Server s, System.Action<Herald.Note> announce)
+    public ControlWindow(ISource src, Server s, Action<Herald.Note> announce)
     {
         _src = src; _s = s; _announce = announce;
         Title = $"{s.Name} · Watchy McRealmface";
@@ -93,7 +93,7 @@ sealed class ControlWindow : Window
         Foreground = Ink.Bone;
         FontFamily = new FontFamily("Palatino Linotype, Book Antiqua, Georgia, Segoe UI");
 
-        var panel = new StackPanel { Margin = new System.Windows.Thickness(18) };
+        var panel = new StackPanel { Margin = new Thickness(18) };
         panel.Children.Add(new TextBlock
         {
             Text = s.Name, FontSize = 22, FontWeight = FontWeights.SemiBold,
@@ -102,7 +102,7 @@ sealed class ControlWindow : Window
         panel.Children.Add(_state = new TextBlock
         {
             FontSize = 13, TextWrapping = TextWrapping.Wrap,
-            Margin = new System.Windows.Thickness(0, 2, 0, 12),
+            Margin = new Thickness(0, 2, 0, 12),
         });
 
         _reboot = Btn("Reboot now", () => Stop(false));
@@ -115,12 +115,12 @@ sealed class ControlWindow : Window
         _save = Btn($"Save to {Short(s.Name)}", Save, primary: true);
         _test = Btn("Send a test post", TestPost);
         var buttons = Line(_save, _test);
-        buttons.Margin = new System.Windows.Thickness(0, 14, 0, 0);
+        buttons.Margin = new Thickness(0, 14, 0, 0);
         panel.Children.Add(buttons);
         panel.Children.Add(_said = new TextBlock
         {
             FontSize = 12.5, TextWrapping = TextWrapping.Wrap,
-            Margin = new System.Windows.Thickness(0, 10, 0, 0), Foreground = Ink.Mist,
+            Margin = new Thickness(0, 10, 0, 0), Foreground = Ink.Mist,
         });
         // What was said goes to the keeper, and he was not looking at it.
         // The colour already carries whether it went well.
@@ -265,8 +265,8 @@ sealed class ControlWindow : Window
         _fields.Clear();
         _form.Children.Clear();
         // Keys are split by an ordinal "Discord" prefix. Each key lands in exactly one group.
-        Group("Restart rules", _s.Dials.Where(d => !d.Key.StartsWith("Discord", System.StringComparison.Ordinal)));
-        Group("Discord", _s.Dials.Where(d => d.Key.StartsWith("Discord", System.StringComparison.Ordinal)));
+        Group("Restart rules", _s.Dials.Where(d => !d.Key.StartsWith("Discord", StringComparison.Ordinal)));
+        Group("Discord", _s.Dials.Where(d => d.Key.StartsWith("Discord", StringComparison.Ordinal)));
     }
 
     void Group(string title, IEnumerable<Dial> dials)
@@ -277,14 +277,14 @@ sealed class ControlWindow : Window
         _form.Children.Add(new TextBlock
         {
             Text = title, FontSize = 15, FontWeight = FontWeights.SemiBold,
-            Foreground = Ink.Gold, Margin = new System.Windows.Thickness(0, 14, 0, 2),
+            Foreground = Ink.Gold, Margin = new Thickness(0, 14, 0, 2),
         });
         foreach (var dial in list)
         {
             var field = new Field { Dial = dial };
             var row = new Grid
             {
-                Margin = new System.Windows.Thickness(0, 4, 0, 0),
+                Margin = new Thickness(0, 4, 0, 0),
                 // What the setting means, on hover.
                 ToolTip = dial.Help.Length > 0 ? new TextBlock { Text = dial.Help, MaxWidth = 380, TextWrapping = TextWrapping.Wrap } : null,
             };
@@ -319,13 +319,13 @@ sealed class ControlWindow : Window
                 field.Mark = new TextBlock
                 {
                     Foreground = Ink.Mist, FontSize = 12, TextWrapping = TextWrapping.Wrap,
-                    Margin = new System.Windows.Thickness(0, 3, 0, 0),
+                    Margin = new Thickness(0, 3, 0, 0),
                 };
                 var remove = new Button
                 {
                     Content = "Remove", Height = 28,
-                    Padding = new System.Windows.Thickness(8, 0, 8, 0),
-                    Margin = new System.Windows.Thickness(6, 0, 0, 0),
+                    Padding = new Thickness(8, 0, 8, 0),
+                    Margin = new Thickness(6, 0, 0, 0),
                     Background = Ink.Pit, Foreground = Ink.Bone, BorderBrush = Ink.Iron,
                     Template = Face(),
                 };
@@ -364,7 +364,7 @@ sealed class ControlWindow : Window
                     var hint = new TextBlock
                     {
                         Text = range, Foreground = Ink.Mist, FontSize = 12, Width = 148,
-                        Margin = new System.Windows.Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center,
+                        Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center,
                     };
                     DockPanel.SetDock(hint, Dock.Right);
                     lines.Children.Add(hint);
@@ -385,7 +385,7 @@ sealed class ControlWindow : Window
     /// This gives at most two decimals with the invariant culture: 0.5 gives "0.5", 2 gives "2",
     /// and 1.234 gives "1.23".
     /// </summary>
-    static string N(double v) => v.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
+    static string N(double v) => v.ToString("0.##", CultureInfo.InvariantCulture);
 
     void Save()
     {
@@ -429,7 +429,7 @@ sealed class ControlWindow : Window
     async void Ask(List<string> lines, string sent)
     {
         // An "N" GUID is 32 hex digits, and the first 12 become the request id.
-        var id = System.Guid.NewGuid().ToString("N")[..12];
+        var id = Guid.NewGuid().ToString("N")[..12];
         _waitId = id;
         _waitUntil = DateTime.UtcNow.AddSeconds(120);
         Say("Sending…", Ink.Mist);
@@ -463,7 +463,7 @@ sealed class ControlWindow : Window
             return;
         }
         var err = shutdown
-            ? await _src.Drop(ShutdownFile, minutes.ToString(System.Globalization.CultureInfo.InvariantCulture))
+            ? await _src.Drop(ShutdownFile, minutes.ToString(CultureInfo.InvariantCulture))
             : await _src.RequestRestart(minutes);
         var act = shutdown ? "shutdown" : "reboot";
         Say(err.Length == 0
@@ -540,19 +540,19 @@ sealed class ControlWindow : Window
         // The border is named "box" so that the triggers below can set its properties by name.
         var box = new FrameworkElementFactory(typeof(Border), "box");
         box.SetValue(Border.CornerRadiusProperty, new CornerRadius(3));
-        box.SetValue(Border.BorderThicknessProperty, new System.Windows.Thickness(1));
+        box.SetValue(Border.BorderThicknessProperty, new Thickness(1));
         box.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Button.BackgroundProperty));
         box.SetValue(Border.BorderBrushProperty, new TemplateBindingExtension(Button.BorderBrushProperty));
         var content = new FrameworkElementFactory(typeof(ContentPresenter));
-        content.SetValue(ContentPresenter.HorizontalAlignmentProperty, System.Windows.HorizontalAlignment.Center);
-        content.SetValue(ContentPresenter.VerticalAlignmentProperty, System.Windows.VerticalAlignment.Center);
+        content.SetValue(ContentPresenter.HorizontalAlignmentProperty, HorizontalAlignment.Center);
+        content.SetValue(ContentPresenter.VerticalAlignmentProperty, VerticalAlignment.Center);
         content.SetValue(ContentPresenter.MarginProperty, new TemplateBindingExtension(Button.PaddingProperty));
         box.AppendChild(content);
         var template = new ControlTemplate(typeof(Button)) { VisualTree = box };
         var hover = new Trigger { Property = Button.IsMouseOverProperty, Value = true };
         hover.Setters.Add(new Setter(Border.BorderBrushProperty, Ink.Bone, "box"));
         var focus = new Trigger { Property = Button.IsKeyboardFocusedProperty, Value = true };
-        focus.Setters.Add(new Setter(Border.BorderThicknessProperty, new System.Windows.Thickness(2), "box"));
+        focus.Setters.Add(new Setter(Border.BorderThicknessProperty, new Thickness(2), "box"));
         focus.Setters.Add(new Setter(Border.BorderBrushProperty, Ink.Bone, "box"));
         var off = new Trigger { Property = Button.IsEnabledProperty, Value = false };
         off.Setters.Add(new Setter(Button.OpacityProperty, 0.45, "box"));
@@ -562,13 +562,13 @@ sealed class ControlWindow : Window
         return template;
     }
 
-    internal static Button Btn(string text, System.Action act, bool primary = false, bool danger = false)
+    internal static Button Btn(string text, Action act, bool primary = false, bool danger = false)
     {
         var b = new Button
         {
             Content = text, MinWidth = 104, Height = 34,
-            Margin = new System.Windows.Thickness(0, 0, 8, 0),
-            Padding = new System.Windows.Thickness(12, 0, 12, 0),
+            Margin = new Thickness(0, 0, 8, 0),
+            Padding = new Thickness(12, 0, 12, 0),
             Background = primary ? Ink.Gold : Ink.Pit,
             Foreground = primary ? Ink.Pit : Ink.Bone,
             BorderBrush = danger ? Ink.Blood : Ink.GoldDim,
@@ -580,7 +580,7 @@ sealed class ControlWindow : Window
 
     static StackPanel Line(params UIElement[] items)
     {
-        var p = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+        var p = new StackPanel { Orientation = Orientation.Horizontal };
         foreach (var i in items) p.Children.Add(i);
         return p;
     }
@@ -594,7 +594,7 @@ sealed class ControlWindow : Window
         // A UIElement can have only one parent, so the root is taken out of the window before the
         // Border takes it. The window is left with no content afterwards.
         if (w.Content is ScrollViewer sv) sv.Content = null;
-        else ((ContentControl)w).Content = null;
+        else w.Content = null;
         var backed = new Border { Background = Ink.Slab, Child = root };
         TextElement.SetFontFamily(backed, w.FontFamily);
         TextElement.SetForeground(backed, Ink.Bone);
@@ -605,7 +605,7 @@ sealed class ControlWindow : Window
         backed.UpdateLayout();
         // This renders at twice the size and 192 DPI. A 520-wide window becomes a 1040-pixel-wide
         // image.
-        var bmp = new RenderTargetBitmap((int)w.Width * 2, (int)backed.ActualHeight * 2, 192, 192, System.Windows.Media.PixelFormats.Pbgra32);
+        var bmp = new RenderTargetBitmap((int)w.Width * 2, (int)backed.ActualHeight * 2, 192, 192, PixelFormats.Pbgra32);
         bmp.Render(backed);
         var enc = new PngBitmapEncoder();
         enc.Frames.Add(BitmapFrame.Create(bmp));

@@ -58,23 +58,23 @@ internal sealed class HallCard : Border
     {
         _strip = new Border { Width = 3, CornerRadius = new CornerRadius(2), Margin = new Thickness(0, 0, 11, 0) };
         _rim = new Ellipse { StrokeThickness = 2, Fill = Ink.Boss };
-        _rune = new Path { StrokeThickness = 2.2, StrokeStartLineCap = System.Windows.Media.PenLineCap.Round, StrokeEndLineCap = System.Windows.Media.PenLineCap.Round, StrokeLineJoin = System.Windows.Media.PenLineJoin.Round };
+        _rune = new Path { StrokeThickness = 2.2, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round, StrokeLineJoin = PenLineJoin.Round };
         _gem = new Rectangle { Width = 7, Height = 7, RenderTransformOrigin = new Point(0.5, 0.5), RenderTransform = new RotateTransform(45), Margin = new Thickness(1, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center };
         _state = new TextBlock { FontSize = 11.5, VerticalAlignment = VerticalAlignment.Center };
         _up = new Bar("Up");
         _mem = new Bar("Memory");
 
         _live = new TextBlock { FontSize = 10.5, Foreground = Ink.Alive, Margin = new Thickness(0, 9, 0, -3), Text = Ink.Carved("Live now") };
-        _rule = new TextBlock { FontSize = 12, Foreground = Ink.GoldDim, FontStyle = System.Windows.FontStyles.Italic, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 7, 0, 0) };
+        _rule = new TextBlock { FontSize = 12, Foreground = Ink.GoldDim, FontStyle = FontStyles.Italic, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 7, 0, 0) };
         _folkRow = new Grid { Margin = new Thickness(0, 9, 0, 0) };
         _folk = new TextBlock { FontSize = 13 };
         _chevron = new Path { Data = Geometry.Parse("M0,0 L5,5 L10,0"), Stroke = Ink.Mist, StrokeThickness = 1.6, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center, RenderTransformOrigin = new Point(0.5, 0.5) };
         _who = new StackPanel { Margin = new Thickness(0, 6, 0, 0), Visibility = Visibility.Collapsed };
         _verdictBox = new Border { BorderBrush = Ink.Iron, BorderThickness = new Thickness(0, 1, 0, 0), Margin = new Thickness(0, 9, 0, 0), Padding = new Thickness(0, 7, 0, 0) };
-        _verdict = new TextBlock { Foreground = Ink.Mist, FontSize = 12.5, FontStyle = System.Windows.FontStyles.Italic, TextWrapping = TextWrapping.Wrap };
+        _verdict = new TextBlock { Foreground = Ink.Mist, FontSize = 12.5, FontStyle = FontStyles.Italic, TextWrapping = TextWrapping.Wrap };
         _manage = new Border
         {
-            Background = System.Windows.Media.Brushes.Transparent,
+            Background = Brushes.Transparent,
             BorderBrush = Ink.GoldDim,
             BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(4),
@@ -105,18 +105,18 @@ internal sealed class HallCard : Border
         runeCanvas.Children.Add(_rune);
         mark.Children.Add(runeCanvas);
 
-        var status = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 2, 0, 0) };
+        var status = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 2, 0, 0) };
         status.Children.Add(_gem);
         status.Children.Add(_state);
 
         var labels = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-        labels.Children.Add(new TextBlock { Text = name, FontSize = 16.5, FontWeight = System.Windows.FontWeights.SemiBold, Foreground = Ink.Bone, TextTrimming = TextTrimming.CharacterEllipsis, ToolTip = name });
+        labels.Children.Add(new TextBlock { Text = name, FontSize = 16.5, FontWeight = FontWeights.SemiBold, Foreground = Ink.Bone, TextTrimming = TextTrimming.CharacterEllipsis, ToolTip = name });
         labels.Children.Add(status);
 
         _manage.Child = new TextBlock { Text = "Manage", Foreground = Ink.Gold, FontSize = 12.5 };
         AutomationProperties.SetName(_manage, $"Manage {name}");
         _manage.MouseEnter += (_, _) => _manage.Background = Ink.Pit;
-        _manage.MouseLeave += (_, _) => _manage.Background = System.Windows.Media.Brushes.Transparent;
+        _manage.MouseLeave += (_, _) => _manage.Background = Brushes.Transparent;
         // The card underneath opens and closes the list when it is hit, so the
         // button has to swallow the press and answer on the way back up.
         _manage.MouseLeftButtonDown += (_, e) => e.Handled = true;
@@ -316,7 +316,7 @@ internal sealed class HallCard : Border
         Border box = new Border
         {
             Child = glyph,
-            Background = System.Windows.Media.Brushes.Transparent,
+            Background = Brushes.Transparent,
             Padding = new Thickness(5, 2, 5, 2),
             Margin = new Thickness(4, 0, 0, 0),
             Cursor = Cursors.Hand,
@@ -397,7 +397,7 @@ internal sealed class HallCard : Border
 
     private static TextBlock Note(string text) => new TextBlock
     {
-        Text = text, Foreground = Ink.Mist, FontSize = 12.5, FontStyle = System.Windows.FontStyles.Italic,
+        Text = text, Foreground = Ink.Mist, FontSize = 12.5, FontStyle = FontStyles.Italic,
         Margin = new Thickness(2, 2, 0, 2),
     };
 }

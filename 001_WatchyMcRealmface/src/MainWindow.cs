@@ -16,7 +16,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Forms = System.Windows.Forms;
-using Media = System.Windows.Media;
 using Win32 = Microsoft.Win32;
 
 namespace WatchyMcRealmface;
@@ -209,7 +208,7 @@ public partial class MainWindow : Window
             if (!_askedForRealms)
             {
                 _askedForRealms = true;
-                Dispatcher.BeginInvoke(FirstRealms, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+                Dispatcher.BeginInvoke(FirstRealms, DispatcherPriority.ApplicationIdle);
             }
 
             return;
@@ -512,7 +511,7 @@ public partial class MainWindow : Window
 
         int standing = all.Count(s => s.State == "active");
         // A server with no player count adds nothing.
-        int noise = all.Sum(s => s.Players ?? 0);
+        int players = all.Sum(s => s.Players ?? 0);
         Title = $"{standing}/{all.Count} standing · Watchy McRealmface";
 
         // Bad outranks Warn, and Warn outranks the rest. Any other mood, Dim included, folds into
@@ -521,7 +520,7 @@ public partial class MainWindow : Window
                        .Aggregate(Mood.Ok, (a, m) => m == Mood.Bad || a == Mood.Bad ? Mood.Bad
                                                    : m == Mood.Warn || a == Mood.Warn ? Mood.Warn : Mood.Ok);
         SetTray(mood == Mood.Bad ? "blood" : mood == Mood.Warn ? "ember" : "gold",
-                $"Watchy McRealmface: {standing}/{all.Count} standing, {noise} in the halls");
+                $"Watchy McRealmface: {standing}/{all.Count} standing, {players} in the halls");
     }
 
     /// <summary>
@@ -598,12 +597,12 @@ public partial class MainWindow : Window
     void Announce(Herald.Note note)
     {
         // A log of every note, only when WATCHY_NOTELOG is set; a failed write is ignored.
-        string? tryLog = Environment.GetEnvironmentVariable("WATCHY_NOTELOG");
-        if (!string.IsNullOrEmpty(tryLog))
+        string? noteLog = Environment.GetEnvironmentVariable("WATCHY_NOTELOG");
+        if (!string.IsNullOrEmpty(noteLog))
         {
             try
             {
-                File.AppendAllText(tryLog,
+                File.AppendAllText(noteLog,
                     $"{DateTime.Now:HH:mm:ss} {(_set.Notify ? "shown" : "muted")} | {note.Title} | {note.Text}" + Environment.NewLine);
             }
             catch (IOException)
@@ -644,8 +643,8 @@ public partial class MainWindow : Window
     {
         TimeSpan d = TimeSpan.FromSeconds(1.1);
         var grow = new DoubleAnimation(1, 2.6, d) { EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut } };
-        RingScale.BeginAnimation(Media.ScaleTransform.ScaleXProperty, grow);
-        RingScale.BeginAnimation(Media.ScaleTransform.ScaleYProperty, grow);
+        RingScale.BeginAnimation(ScaleTransform.ScaleXProperty, grow);
+        RingScale.BeginAnimation(ScaleTransform.ScaleYProperty, grow);
         Ring.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(0.7, 0, d));
     }
 
@@ -689,7 +688,7 @@ public partial class MainWindow : Window
 
         // Anything but the two plans this watch knows is dropped.
         string plan = Str(e, "plan");
-        server.Plan = plan is "shutdown" or "restart" ? Str(e, "plan") : "";
+        server.Plan = plan is "shutdown" or "restart" ? plan : "";
 
         // An old HAP has no "can": the Reboot/Shut down rows simply stay out of the menu.
         server.Can = Texts(e, "can", 8, 20);
@@ -948,7 +947,7 @@ public partial class MainWindow : Window
         BitmapImage? pic = _set.Backdrop == "none" ? null : LoadImage("assets.backdrop-" + _set.Backdrop + ".jpg", 760);
 
         Backdrop.Fill = pic is null ? null
-                      : new ImageBrush(pic) { Stretch = Media.Stretch.UniformToFill, AlignmentY = Media.AlignmentY.Top };
+                      : new ImageBrush(pic) { Stretch = Stretch.UniformToFill, AlignmentY = AlignmentY.Top };
 
         // The aurora ellipses stand in only when there is no picture.
         Aurora1.Visibility = Aurora2.Visibility = pic is null ? Visibility.Visible : Visibility.Collapsed;
@@ -1167,9 +1166,9 @@ public partial class MainWindow : Window
             top.IsChecked = Topmost;
             auto.IsChecked = Autostart;
             notify.IsChecked = _set.Notify;
-            foreach (MenuItem pack in backdrop.Items)
+            foreach (MenuItem choice in backdrop.Items)
             {
-                pack.IsChecked = pack.Tag as string == _set.Backdrop;
+                choice.IsChecked = choice.Tag as string == _set.Backdrop;
             }
         };
 
@@ -1200,12 +1199,12 @@ public partial class MainWindow : Window
         menu.Items.Add(auto);
         menu.Items.Add(notify);
 
-        var pack = new Forms.ToolStripMenuItem("Backdrop");
+        var backdrop = new Forms.ToolStripMenuItem("Backdrop");
         foreach ((string key, string label) in Backdrops)
         {
-            pack.DropDownItems.Add(new Forms.ToolStripMenuItem(label, null, (_, _) => ChooseBackdrop(key)) { Tag = key });
+            backdrop.DropDownItems.Add(new Forms.ToolStripMenuItem(label, null, (_, _) => ChooseBackdrop(key)) { Tag = key });
         }
-        menu.Items.Add(pack);
+        menu.Items.Add(backdrop);
 
         menu.Items.Add("Reconnect now", null, (_, _) => Reconnect());
         // Showing the window first makes IsVisible true, so the dialog gets this window as its
@@ -1220,7 +1219,7 @@ public partial class MainWindow : Window
             top.Checked = Topmost;
             auto.Checked = Autostart;
             notify.Checked = _set.Notify;
-            foreach (Forms.ToolStripMenuItem p in pack.DropDownItems)
+            foreach (Forms.ToolStripMenuItem p in backdrop.DropDownItems)
             {
                 p.Checked = p.Tag as string == _set.Backdrop;
             }
@@ -1257,7 +1256,7 @@ public partial class MainWindow : Window
         _trayLook = look;
 
         // Any other look, "ash" included, gets the grey dot.
-        System.Drawing.Color ember = look switch
+        System.Drawing.Color colour = look switch
         {
             "gold" => System.Drawing.Color.FromArgb(0x63, 0xC7, 0xAD),
             "ember" => System.Drawing.Color.FromArgb(0xEA, 0x7A, 0x2E),
@@ -1286,7 +1285,7 @@ public partial class MainWindow : Window
             // inset 0.8 px with a size of 4.12.
             float d = px * 0.42f, x = px - d, y = px - d;
             using var ring = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(0x0A, 0x0F, 0x15));
-            using var dot = new System.Drawing.SolidBrush(ember);
+            using var dot = new System.Drawing.SolidBrush(colour);
             g.FillEllipse(ring, x - 1f, y - 1f, d + 1f, d + 1f);
             g.FillEllipse(dot, x + px * 0.05f, y + px * 0.05f, d - px * 0.1f - 1f, d - px * 0.1f - 1f);
         }

@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace WatchyMcRealmface;
 
 internal enum Mood { Ok, Warn, Bad, Dim }
